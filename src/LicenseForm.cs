@@ -14,9 +14,9 @@ namespace InputEnhancer
     {
         private TextBox txtUsername, txtPassword, txtEmail;
         private Button btnLogin, btnRegister;
-        private Panel cardPix;
-        private Label lblPixTitle;
-        private Button btnGeneratePix;
+        private Panel cardCheckout;
+        private Label lblCheckoutTitle;
+        private Button btnOpenCheckout;
         private Label lblCheckoutInfo, lblStatus;
         private System.Windows.Forms.Timer pollTimer;
 
@@ -169,10 +169,10 @@ namespace InputEnhancer
 
             // The checkout card stays disabled until a login or register reply reports a
             // non-active account.
-            cardPix = new Panel { Location = new Point(16, 266), Size = new Size(458, 132), BackColor = Color.FromArgb(30, 30, 42), Enabled = false };
-            this.Controls.Add(cardPix);
+            cardCheckout = new Panel { Location = new Point(16, 266), Size = new Size(458, 132), BackColor = Color.FromArgb(30, 30, 42), Enabled = false };
+            this.Controls.Add(cardCheckout);
 
-            lblPixTitle = new Label
+            lblCheckoutTitle = new Label
             {
                 Text = "💳 Liberação de acesso pelo checkout da Cakto",
                 Font = new Font("Segoe UI", 8.4f, FontStyle.Bold),
@@ -180,9 +180,9 @@ namespace InputEnhancer
                 Location = new Point(12, 10),
                 AutoSize = true
             };
-            cardPix.Controls.Add(lblPixTitle);
+            cardCheckout.Controls.Add(lblCheckoutTitle);
 
-            btnGeneratePix = new Button
+            btnOpenCheckout = new Button
             {
                 Text = "ABRIR CHECKOUT DA CAKTO",
                 Location = new Point(12, 34),
@@ -193,9 +193,9 @@ namespace InputEnhancer
                 Font = new Font("Segoe UI", 8.5f, FontStyle.Bold),
                 Cursor = Cursors.Hand
             };
-            btnGeneratePix.FlatAppearance.BorderSize = 0;
-            btnGeneratePix.Click += (s, e) => OpenCaktoCheckout();
-            cardPix.Controls.Add(btnGeneratePix);
+            btnOpenCheckout.FlatAppearance.BorderSize = 0;
+            btnOpenCheckout.Click += (s, e) => OpenCaktoCheckout();
+            cardCheckout.Controls.Add(btnOpenCheckout);
 
             lblCheckoutInfo = new Label
             {
@@ -206,7 +206,7 @@ namespace InputEnhancer
                 Font = new Font("Segoe UI", 8.2f),
                 TextAlign = ContentAlignment.MiddleCenter
             };
-            cardPix.Controls.Add(lblCheckoutInfo);
+            cardCheckout.Controls.Add(lblCheckoutInfo);
 
             // A notice passed in by the caller replaces the default prompt and is shown in red.
             lblStatus = new Label
@@ -226,7 +226,7 @@ namespace InputEnhancer
             pollTimer = new System.Windows.Forms.Timer();
             // Poll every 3 seconds; the timer only starts once an account is pending.
             pollTimer.Interval = 3000;
-            pollTimer.Tick += (s, e) => PollAccountOrPixStatus();
+            pollTimer.Tick += (s, e) => PollAccountStatus();
 
             // Stop and dispose the timer on close so no further ticks run against a closing form.
             this.FormClosing += (s, e) =>
@@ -326,8 +326,8 @@ namespace InputEnhancer
                                 // treated as awaiting payment. This is the only place that sets
                                 // pendingUsername, which unlocks checkout and polling.
                                 pendingUsername = confirmedUser;
-                                cardPix.Enabled = true;
-                                lblPixTitle.Text = "Conta '" + pendingUsername + "' aguardando pagamento na Cakto";
+                                cardCheckout.Enabled = true;
+                                lblCheckoutTitle.Text = "Conta '" + pendingUsername + "' aguardando pagamento na Cakto";
                                 SetStatus("⏳ Conta vinculada a este PC. Abra o checkout da Cakto para pagar e liberar.", Color.FromArgb(255, 215, 110));
                                 pollTimer.Start();
                             }
@@ -366,7 +366,7 @@ namespace InputEnhancer
 
             // Disabled while the request runs so that repeated clicks don't open several
             // checkouts. It is re-enabled whatever the reply.
-            btnGeneratePix.Enabled = false;
+            btnOpenCheckout.Enabled = false;
             SetStatus("Abrindo checkout seguro da Cakto...", Color.FromArgb(120, 210, 255));
 
             // Copy the field so that the worker uses a fixed value.
@@ -381,7 +381,7 @@ namespace InputEnhancer
                 {
                     this.BeginInvoke(new Action(() =>
                     {
-                        btnGeneratePix.Enabled = true;
+                        btnOpenCheckout.Enabled = true;
                         if (code == 200)
                         {
                             string checkoutUrl = LicenseManager.ExtractJsonString(resp, "checkoutUrl");
@@ -425,7 +425,7 @@ namespace InputEnhancer
         /// Timer handler: asks the server whether the pending account is active. On success it
         /// saves the session and closes the dialog with OK.
         /// </summary>
-        private void PollAccountOrPixStatus()
+        private void PollAccountStatus()
         {
             // Skip this tick if a poll is still running. The timer fires every 3000 ms but a
             // request may take up to 6000 ms, so without this flag requests would overlap. The

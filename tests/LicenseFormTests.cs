@@ -113,8 +113,8 @@ public class LicenseFormTests : IClassFixture<StandInServer>, IDisposable
     public void CreatingAnAccountAwaitsPaymentAndATakenNameShowsTheServersError()
     {
         Assert.StartsWith("⏳ Conta vinculada", Submit("btnRegister", "Carla", "1234", "carla@mail.com"));
-        Assert.True(Field<Panel>("cardPix").Enabled);
-        Assert.Equal("Conta 'carla' aguardando pagamento na Cakto", Field<Label>("lblPixTitle").Text);
+        Assert.True(Field<Panel>("cardCheckout").Enabled);
+        Assert.Equal("Conta 'carla' aguardando pagamento na Cakto", Field<Label>("lblCheckoutTitle").Text);
         Assert.Equal("Este usuário já existe. Escolha outro ou entre na conta.", Submit("btnRegister", "carla", "1234", "carla@mail.com"));
     }
 
@@ -124,9 +124,9 @@ public class LicenseFormTests : IClassFixture<StandInServer>, IDisposable
         Submit("btnRegister", "duda", "1234", "duda@mail.com");
         Reopen(null);
         Assert.Equal("Usuário ou senha incorretos.", Submit("btnLogin", "duda", "4321"));
-        Assert.False(Field<Panel>("cardPix").Enabled);
+        Assert.False(Field<Panel>("cardCheckout").Enabled);
         Assert.StartsWith("⏳ Conta vinculada", Submit("btnLogin", "duda", "1234"));
-        Assert.True(Field<Panel>("cardPix").Enabled);
+        Assert.True(Field<Panel>("cardCheckout").Enabled);
     }
 
     [Fact]
@@ -170,7 +170,7 @@ public class LicenseFormTests : IClassFixture<StandInServer>, IDisposable
 
         Submit("btnRegister", "fabi", "1234", "fabi@mail.com");
         Field<System.Windows.Forms.Timer>("pollTimer").Stop();
-        Assert.StartsWith("Checkout aberto.", Click("btnGeneratePix"));
+        Assert.StartsWith("Checkout aberto.", Click("btnOpenCheckout"));
         Assert.True(Field<System.Windows.Forms.Timer>("pollTimer").Enabled);
         Assert.True(Pump(() => File.Exists(dir + "/opened")));
         Assert.EndsWith("https://checkout.invalid/pay/fabi", File.ReadAllText(dir + "/opened").Trim());
